@@ -1,0 +1,115 @@
+using System;
+using System.Collections.Generic;
+
+
+using Xamarin.Forms;
+
+namespace Client_View
+{
+    public partial class Areas : ContentPage
+    {
+        string[][] szAreaRows;
+
+        static Areas ar;
+        class CustomCell : ViewCell
+        {
+            private Label areaText;
+            private Switch selectedText;
+            public void cbAreas_SelectionChanged(object sender, EventArgs e)
+            {
+                bool test = ((ToggledEventArgs)e).Value;
+                bool test2 = test;
+
+                for( int i=0;i<MainPage.mp.selectedAreas.Count; i++)
+                {
+                    if( MainPage.mp.selectedAreas[i] == areaText.Text)
+                    {
+                        if (!test)
+                        {
+                            MainPage.mp.selectedAreas.RemoveAt(i);
+                        }
+                        test2 = false;
+                        break;
+                    }
+                }
+                if(test2 && areaText.Text != null && areaText.Text != "")
+                {
+                    MainPage.mp.selectedAreas.Add(areaText.Text);
+                }
+
+                string x = "";
+                foreach(string s in MainPage.mp.selectedAreas)
+                {
+                    x = x + s + ";;;";
+                }
+                Application.Current.Properties["Areas"] = x;
+            }
+            public CustomCell()
+            {
+                areaText = new Label
+                {
+                    VerticalTextAlignment = TextAlignment.Center,
+                    HorizontalTextAlignment = TextAlignment.Center
+                };
+                areaText.SetBinding(Label.TextProperty, new Binding("Name"));
+                selectedText = new Switch();
+
+                selectedText.Toggled += cbAreas_SelectionChanged;
+                selectedText.SetBinding(Switch.IsToggledProperty, new Binding("Selected"));
+
+                var grid = new Grid();
+                grid.RowDefinitions.Add(new RowDefinition());
+                grid.ColumnDefinitions.Add(new ColumnDefinition());
+                grid.ColumnDefinitions.Add(new ColumnDefinition());
+                grid.Children.Add(selectedText, 1, 0);
+                grid.Children.Add(areaText, 0, 0);
+                View = grid;
+            }
+        }
+        private class AreaDisplay
+        {
+            public string Name { get; set; }
+            public bool Selected { get; set; }
+        }
+
+        public Areas()
+        {
+            InitializeComponent();
+            ar = this;
+            MainPage.mp.CallServerFunctionRetry("GetAreas", false, HandleReturn, true);
+        }
+        void Back_Tapped(object sender, EventArgs e)
+        {
+            Navigation.PopAsync();
+        }
+        public bool HandleReturn(string szIn)
+        {
+            if (szIn != null)
+            {
+                szAreaRows = MainPage.mp.getReturnedRows(szIn);
+                List<AreaDisplay> l = new List<AreaDisplay>();
+                DataTemplate d = new DataTemplate(typeof(CustomCell));
+                if (szAreaRows != null)
+                {
+                    for (int i = 0; i < szAreaRows.Length; i++)
+                    {
+                        AreaDisplay a = new AreaDisplay();
+                        a.Name = szAreaRows[i][0];
+                        a.Selected = false;
+                        foreach (string s in MainPage.mp.selectedAreas)
+                        {
+                            if(s == szAreaRows[i][0])
+                            {
+                                a.Selected = true;
+                            }
+                        }
+                        l.Add(a);
+                    }
+                    cbAreas.ItemsSource = l;
+                    cbAreas.ItemTemplate = d;
+                }
+            }
+            return true;
+        }
+    }
+}
