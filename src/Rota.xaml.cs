@@ -491,8 +491,9 @@ namespace Client_View
 					stack.Spacing = 1;
 					stack.Orientation = StackOrientation.Vertical;
 
-					// New stacks are added at cell 0,0 on every refresh, over the ones from
-					// earlier refreshes.
+					// The grids hold the latest answer only.
+					viewInner1.Children.Clear();
+					viewInner2.Children.Clear();
 					viewInner1.Children.Add(stack, 0, 0);
 					viewInner2.Children.Add(stackF, 0, 0);
 
@@ -681,24 +682,23 @@ namespace Client_View
 														}
 														else
 														{
-															// Minute i2 maps to slot i2/15 but is drawn one
-															// label to the right, so a visit at 1425 or later
-															// would index past 95 and throw.
-															l[(i2 / 15) + 1].BackgroundColor = GetStateColor(c2.nState, c2.arrive);
+															// Minute i2 maps to slot i2/15, the label under
+															// the header's slot of the same index.
+															l[i2 / 15].BackgroundColor = GetStateColor(c2.nState, c2.arrive);
 															// The Tag holds the text the shared tap recogniser
 															// shows in the alert.
-															l[(i2 / 15) + 1].Tag = c.szClient + " - " + c.szTelephone + "\r\n" + c2.szEmployee + " - " + c2.szTelephone + "/" + c2.szMobile + "\r\n" + c2.dtSt + " - " + c2.dtEn + "\r\n";
+															l[i2 / 15].Tag = c.szClient + " - " + c.szTelephone + "\r\n" + c2.szEmployee + " - " + c2.szTelephone + "/" + c2.szMobile + "\r\n" + c2.dtSt + " - " + c2.dtEn + "\r\n";
 															if (c2.dtIn == "")
 															{
-																l[(i2 / 15) + 1].Tag += "Not yet arrived";
+																l[i2 / 15].Tag += "Not yet arrived";
 															}
 															else if (c2.dtOut == "")
 															{
-																l[(i2 / 15) + 1].Tag += "Arrived : " + c2.dtIn;
+																l[i2 / 15].Tag += "Arrived : " + c2.dtIn;
 															}
 															else
 															{
-																l[(i2 / 15) + 1].Tag += "Arrived : " + c2.dtIn + ", Departed : " + c2.dtOut;
+																l[i2 / 15].Tag += "Arrived : " + c2.dtIn + ", Departed : " + c2.dtOut;
 															}
 															j[i2][j2] = c2.szEmployee;
 														}
@@ -824,19 +824,19 @@ namespace Client_View
 														}
 														else
 														{
-															l[(i2 / 15) + 1].BackgroundColor = GetStateColor(c2.nState, c2.arrive);
-															l[(i2 / 15) + 1].Tag = c.szEmployee + " - " + c.szTelephone + "/" + c.szMobile + "\r\n" + c2.szClient + " - " + c2.szTelephone + "\r\n" + c2.dtSt + " - " + c2.dtEn + "\r\n";
+															l[i2 / 15].BackgroundColor = GetStateColor(c2.nState, c2.arrive);
+															l[i2 / 15].Tag = c.szEmployee + " - " + c.szTelephone + "/" + c.szMobile + "\r\n" + c2.szClient + " - " + c2.szTelephone + "\r\n" + c2.dtSt + " - " + c2.dtEn + "\r\n";
 															if (c2.dtIn == "")
 															{
-																l[(i2 / 15) + 1].Tag += "Not yet arrived";
+																l[i2 / 15].Tag += "Not yet arrived";
 															}
 															else if (c2.dtOut == "")
 															{
-																l[(i2 / 15) + 1].Tag += "Arrived : " + c2.dtIn;
+																l[i2 / 15].Tag += "Arrived : " + c2.dtIn;
 															}
 															else
 															{
-																l[(i2 / 15) + 1].Tag += "Arrived : " + c2.dtIn + ", Departed : " + c2.dtOut;
+																l[i2 / 15].Tag += "Arrived : " + c2.dtIn + ", Departed : " + c2.dtOut;
 															}
 															j[i2][j2] = c2.szClient;
 														}
@@ -852,12 +852,12 @@ namespace Client_View
 				}
 			}
 
-			// Each successful return starts a further repeating five-minute timer; the timers
-			// never stop because the callback always returns true.
+			// Each successful return leads to one refresh five minutes later; that refresh's
+			// answer starts the next.
 			Device.StartTimer(new TimeSpan(0, 5, 0), () => {
 				// Update ui
 				Refresh();
-				return true; // True = Repeat again, False = Stop the timer
+				return false; // True = Repeat again, False = Stop the timer
 			});
 			return true;
 
