@@ -42,5 +42,14 @@ namespace Client_View.Tests
             Assert.Equal(new[] { new[] { "1", "Anne", "x" }, new[] { "2", "Sam", null } }, MainPage.mp.getReturnedRows("1:::Anne:::x;;;2:::Sam;;;"));
             Assert.Empty(MainPage.mp.getReturnedRows("North"));
         }
+
+        [Fact]
+        public void Decrypt_GivesTheAnswersText_OrEmptyWhenCorrupt()
+        {
+            new Session();
+            var encrypted = GPSService.Service.Encrypt("North;;;South;;;");
+            Assert.Equal("North;;;South;;;", MainPage.mp.Decrypt(encrypted));
+            Assert.Equal("", MainPage.mp.Decrypt(encrypted.Substring(0, 30)));
+        }
     }
 }
