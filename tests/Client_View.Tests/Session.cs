@@ -42,7 +42,14 @@ namespace Client_View.Tests
             MainPage.mp.selectedAreas.AddRange(areas);
         }
 
-        public void Start() => Host = new Host(PropertiesFile, Output);
+        /// <summary>
+        /// Starts the app as a new process would, with no login from an earlier test armed.
+        /// </summary>
+        public void Start()
+        {
+            Waiter.stop();
+            Host = new Host(PropertiesFile, Output);
+        }
 
         public void Do(string command) => Host.Command(command);
 
