@@ -92,12 +92,12 @@ namespace GPSService
             var clients = data.Elements("CLIENT").Where(c => areas.Contains((string)c.Attribute("AREA"))).ToList();
             var visits = data.Elements("VISIT").Where(v => clients.Any(c => Is(c, v, "CLIENT"))).ToList();
             var clocks = data.Elements("CLOCK").Where(k => clients.Any(c => Is(c, k, "CLIENT"))).ToList();
-            var employees = data.Elements("EMPLOYEE").Where(e => visits.Any(v => Is(e, v, "EMPLOYEE")));
+            var employees = data.Elements("EMPLOYEE").Where(e => visits.Any(v => Is(e, v, "EMPLOYEE"))).ToList();
             return new XElement("ROTA", "",
                 clients.Select(c => new XElement("CLIENT", Copy(c, "CLIENTID", "ID"), Copy(c, "TELEPHONE"), (string)c.Attribute("NAME"),
                     new XElement("CALLS", visits.Where(v => Is(c, v, "CLIENT")).Select(v =>
                     {
-                        var e = data.Elements("EMPLOYEE").First(x => Is(x, v, "EMPLOYEE"));
+                        var e = employees.First(x => Is(x, v, "EMPLOYEE"));
                         return new XElement("CALL", Times(day, v), Copy(e, "EMPLOYEEID", "ID"), Copy(e, "EMPLOYEE", "NAME"), Copy(e, "TELEPHONE"), Copy(e, "MOBILE"));
                     })),
                     new XElement("CLOCKS", clocks.Where(k => Is(c, k, "CLIENT")).Select(k => Clock(day, k, Copy(k, "EMPLOYEEID", "EMPLOYEE")))))),
@@ -118,18 +118,17 @@ namespace GPSService
 
         static XAttribute Copy(XElement from, string name, string source = null) => new XAttribute(name, (string)from.Attribute(source ?? name));
 
-        static object[] Times(string day, XElement visit) => new object[]
-        {
-            new XAttribute("CALLSTART", day + " " + visit.Attribute("START").Value + ":00"),
-            new XAttribute("CALLPOSSTART", Minutes(visit.Attribute("START").Value)),
-            new XAttribute("CALLEND", day + " " + visit.Attribute("END").Value + ":00"),
-            new XAttribute("CALLPOSEND", Minutes(visit.Attribute("END").Value)),
-        };
+        static object[] Times(string day, XElement visit) =>
+            new[] { At(day, "START", visit.Attribute("START").Value), At(day, "END", visit.Attribute("END").Value) };
 
-        static XElement Clock(string day, XElement clock, XAttribute whose) => new XElement("CLOCK",
-            new XAttribute("CALLSTART", day + " " + clock.Attribute("TIME").Value + ":00"),
-            new XAttribute("CALLPOSSTART", Minutes(clock.Attribute("TIME").Value)),
-            whose, Copy(clock, "DIRECTION"));
+        static XElement Clock(string day, XElement clock, XAttribute whose) =>
+            new XElement("CLOCK", At(day, "START", clock.Attribute("TIME").Value), whose, Copy(clock, "DIRECTION"));
+
+        /// <summary>
+        /// CALLSTART or CALLEND, the day's date and the time, and CALLPOSSTART or CALLPOSEND, its minutes.
+        /// </summary>
+        static object[] At(string day, string which, string time) =>
+            new object[] { new XAttribute("CALL" + which, day + " " + time + ":00"), new XAttribute("CALLPOS" + which, Minutes(time)) };
 
         /// <summary>
         /// Minutes since midnight of a time such as 09:30.
