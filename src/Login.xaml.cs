@@ -245,7 +245,7 @@ namespace Client_View
                         if (xa.Name == "ID")
                         {
                             string szSetId = xa.Value;
-                            IEnumerable<XNode> nodes2 = x.Descendants();
+                            IEnumerable<XNode> nodes2 = x.Elements();
                             for( int i=0;i<UserRows.Length; i++)
                             {
                                 string [] set_id = UserRows[i].SETID.Split(new char[] { ',' });
@@ -258,7 +258,7 @@ namespace Client_View
                                         {
                                             if (x2.Name == "AREA")
                                             {
-                                                foreach (XElement x3 in x2.Descendants())
+                                                foreach (XElement x3 in x2.Elements())
                                                 {
                                                     if (x3.Name == "PERMISSION")
                                                     {

@@ -160,7 +160,7 @@ namespace Client_View
 
             if (decryptedStringBuffer == null)
             {
-                return "";
+                return null;
             }
 
             return WinRTCrypto.CryptographicBuffer.ConvertBinaryToString(Encoding.UTF8, decryptedStringBuffer);
@@ -412,6 +412,7 @@ namespace Client_View
                 {
                     response.Dispose();
                 }
+                HandleOutput(null);
             }
         }
 

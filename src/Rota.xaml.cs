@@ -65,6 +65,10 @@ namespace Client_View
 		/// 0 shows the rota per employee, 1 per client.
 		/// </summary>
 		int m_nMode;
+		/// <summary>
+		/// Counts the refresh timers started; only the latest one refreshes.
+		/// </summary>
+		int m_nTimer;
 
 		public  Rota()
 		{
@@ -601,7 +605,7 @@ namespace Client_View
 											if (max == 0)
 												max = 1;
 											// j records which employee filled each minute on each
-											// row, so a later row skips visits already drawn on an
+											// row, so a later row skips minutes already drawn on an
 											// earlier one.
 											string[][] j = new string[1440][];
 											for (int i = 0; i < 1440; i++)
@@ -672,13 +676,12 @@ namespace Client_View
 																break;
 															}
 														}
-														// A visit stops drawing on this row at the first
-														// minute that is taken, or that an earlier row
-														// already shows for the same employee; it then goes
-														// on a later row.
+														// A visit skips the minutes that are taken on this
+														// row, or that an earlier row already shows for the
+														// same employee; a later row draws them.
 														if ((j[i2][j2] != "") | pp)
 														{
-															break;
+															continue;
 														}
 														else
 														{
@@ -820,7 +823,7 @@ namespace Client_View
 														}
 														if ((j[i2][j2] != "") | pp)
 														{
-															break;
+															continue;
 														}
 														else
 														{
@@ -852,11 +855,13 @@ namespace Client_View
 				}
 			}
 
-			// Each successful return leads to one refresh five minutes later; that refresh's
-			// answer starts the next.
+			// Each return leads to one refresh five minutes later, made only if no later return
+			// came and the page is still shown; that refresh's answer starts the next.
+			int nTimer = ++m_nTimer;
 			Device.StartTimer(new TimeSpan(0, 5, 0), () => {
 				// Update ui
-				Refresh();
+				if (nTimer == m_nTimer && Parent == App.m_App.MainPage)
+					Refresh();
 				return false; // True = Repeat again, False = Stop the timer
 			});
 			return true;

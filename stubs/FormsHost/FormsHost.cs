@@ -166,7 +166,7 @@ namespace FormsHost
 
         public void BeginInvokeOnMainThread(Action action) => queue.Add(action);
 
-        public void StartTimer(TimeSpan interval, Func<bool> callback) =>
+        public virtual void StartTimer(TimeSpan interval, Func<bool> callback) =>
             Task.Delay(interval).ContinueWith(_ => queue.Add(() => { if (callback()) StartTimer(interval, callback); }));
 
         public Assembly[] GetAssemblies() => AppDomain.CurrentDomain.GetAssemblies();

@@ -44,12 +44,12 @@ namespace Client_View.Tests
         }
 
         [Fact]
-        public void Decrypt_GivesTheAnswersText_OrEmptyWhenCorrupt()
+        public void Decrypt_GivesTheAnswersText_OrNullWhenCorrupt()
         {
             new Session();
             var encrypted = GPSService.Service.Encrypt("North;;;South;;;");
             Assert.Equal("North;;;South;;;", MainPage.mp.Decrypt(encrypted));
-            Assert.Equal("", MainPage.mp.Decrypt(encrypted.Substring(0, 30)));
+            Assert.Null(MainPage.mp.Decrypt(encrypted.Substring(0, 30)));
         }
     }
 }

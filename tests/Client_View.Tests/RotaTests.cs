@@ -42,6 +42,18 @@ namespace Client_View.Tests
             Assert.Equal(new[] { 36, 37, 95 }, Green(session.Slots("Mary Brown")));
         }
 
+        [Fact]
+        public void HandleReturn_KeepsOneRefreshPending_AndNoneOnceThePageIsLeft()
+        {
+            var session = new Session(Session.Sample, "North");
+            session.LogIn("north");
+            session.Tap("Clients");
+            Assert.Equal(1, session.RunTimers());
+            Assert.Equal(1, session.RunTimers());
+            session.Tap("Back");
+            Assert.Equal(0, session.RunTimers());
+        }
+
         static int[] Green(List<Label> slots) => Enumerable.Range(0, 96).Where(i => slots[i].BackgroundColor == Color.Green).ToArray();
 
         [Fact]

@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -23,6 +24,7 @@ namespace Client_View.Tests
         public readonly string PropertiesFile = Path.Combine(Directory.CreateTempSubdirectory().FullName, "properties.json");
         public readonly StringWriter Output = new StringWriter();
         public Host Host;
+        public readonly List<Func<bool>> Timers = new List<Func<bool>>();
 
         public Session() => Start();
 
@@ -48,7 +50,29 @@ namespace Client_View.Tests
         public void Start()
         {
             Waiter.stop();
-            Host = new Host(PropertiesFile, Output);
+            Host = new TimedHost(PropertiesFile, Output, Timers);
+        }
+
+        /// <summary>
+        /// FormsHost with the app's timers kept for the test to run.
+        /// </summary>
+        class TimedHost(string propertiesFile, TextWriter output, List<Func<bool>> timers) : Host(propertiesFile, output)
+        {
+            public override void StartTimer(TimeSpan interval, Func<bool> callback) => timers.Add(callback);
+        }
+
+        /// <summary>
+        /// Runs the timers as if their time had come, and gives how many are started or kept for later.
+        /// </summary>
+        public int RunTimers()
+        {
+            var due = Timers.ToList();
+            Timers.Clear();
+            foreach (var timer in due)
+                if (timer())
+                    Timers.Add(timer);
+            Host.Settle();
+            return Timers.Count;
         }
 
         public void Do(string command) => Host.Command(command);
