@@ -6,23 +6,23 @@ using System.Collections.Generic;
 
 namespace Client_View
 {
-    class Permission3
+    class JobFunctionPermission
     {
         public string Name = "";
         public int ID;
         public int State;
-        public Permission3()
+        public JobFunctionPermission()
         {
 
         }
     }
-    class Permission2
+    class AreaPermission
     {
         public string Name = "";
         public bool State;
-        public List<Permission3> JF = new List<Permission3>();
+        public List<JobFunctionPermission> JF = new List<JobFunctionPermission>();
 
-        public Permission2()
+        public AreaPermission()
         {
 
         }
@@ -47,8 +47,8 @@ namespace Client_View
         public int Messages;
         public int Optimised;
         public string Online = "";
-        public List<Permission2> Area = new List<Permission2>();
-        public List<Permission3> JF = new List<Permission3>();
+        public List<AreaPermission> Area = new List<AreaPermission>();
+        public List<JobFunctionPermission> JF = new List<JobFunctionPermission>();
         public string szArea = "";
         public string szJF = "";
         public User()
@@ -286,7 +286,7 @@ namespace Client_View
                                                         }
                                                         if (!found)
                                                         {
-                                                            Permission2 p = new Permission2();
+                                                            AreaPermission p = new AreaPermission();
                                                             UserRows[i].Area.Add(p);
                                                             p.Name = szName;
                                                             if (szValue.ToLower().Trim() == "true")
@@ -339,7 +339,7 @@ namespace Client_View
                                                                                     }
                                                                                     if (!found2)
                                                                                     {
-                                                                                        Permission3 p2 = new Permission3();
+                                                                                        JobFunctionPermission p2 = new JobFunctionPermission();
                                                                                         p.JF.Add(p2);
                                                                                         p2.Name = szName2;
                                                                                         p2.State = Int32Parse( szValue2);
@@ -394,7 +394,7 @@ namespace Client_View
                                                                 }
                                                                 if (!found2)
                                                                 {
-                                                                    Permission3 p2 = new Permission3();
+                                                                    JobFunctionPermission p2 = new JobFunctionPermission();
                                                                     UserRows[i].JF.Add(p2);
                                                                     p2.Name = szName;
                                                                     p2.State = Int32Parse(szValue);
