@@ -85,8 +85,7 @@ namespace Client_View
             int check = 0;
             for (int i = 0; i < txtPassword.Length; i++)
             {
-                char c = txtPassword[i];
-                check += (int)c * (int)(i + 1);
+                check += txtPassword[i] * (i + 1);
             }
             if (check.ToString() == dbPassword)
             {
@@ -169,9 +168,6 @@ namespace Client_View
         }
         void GetData(XDocument xd)
         {
-            List<string> szOutput = new List<string>();
-
-            int idx = 0;
             IEnumerable<XNode> nodes = xd.Descendants().ElementAt(0).Descendants();
 
             int cnt = 0;
@@ -195,21 +191,6 @@ namespace Client_View
                         if (xa.Name == "NAME")
                         {
                             UserRows[cnt].Name = xa.Value;
-                            bool found = false;
-                            for (int i = 0; i < szOutput.Count; i++)
-                            {
-                                if (UserRows[cnt].Name.CompareTo(szOutput[i]) < 0)
-                                {
-                                    szOutput.Insert(i, xa.Value);
-                                    found = true;
-                                    break;
-                                }
-                            }
-                            if (!found)
-                            {
-                                szOutput.Add(xa.Value);
-                            }
-                            idx++;
                         }
                         else if (xa.Name == "PASSWORD")
                         {

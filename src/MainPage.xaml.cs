@@ -65,7 +65,6 @@ namespace Client_View
             }
 
             m_bLogOut = false;
-            var wait = new Waiter();
             Task.Factory.StartNew(Waiter.run);
         }
 
@@ -196,8 +195,7 @@ namespace Client_View
                 byte[] szPlain = new byte[padding];
                 for (int n = 0; n < Data.Length; n++)
                 {
-                    uint c = (uint)Data[n];
-                    szPlain[n] = (byte)(c);
+                    szPlain[n] = (byte)Data[n];
                 }
                 for (int n = Data.Length; n < padding; n++)
                 {
@@ -342,8 +340,7 @@ namespace Client_View
                 Stream requestStream = null;
                 try
                 {
-                    var getRequestTask = await request.GetRequestStreamAsync();
-                    requestStream = getRequestTask;
+                    requestStream = await request.GetRequestStreamAsync();
                     if (bytes.Length > 0)
                     {
                         requestStream.Write(bytes, 0, bytes.Length);
@@ -360,8 +357,7 @@ namespace Client_View
                     }
                 }
 
-                var getResponseTask = await request.GetResponseAsync();
-                response = getResponseTask;
+                response = await request.GetResponseAsync();
 
                 dataStream = response.GetResponseStream();
                 reader = new StreamReader(dataStream);

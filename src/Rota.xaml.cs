@@ -157,16 +157,6 @@ namespace Client_View
 
 					XElement xmlTree = XDocument.Parse(szIn).Elements().ElementAt(0);
 					var x = xmlTree.Elements();
-					var att = xmlTree.Attributes();
-					// maxx and the first idx count are not read by the drawing below.
-					double maxx = Application.Current.MainPage.Width;
-					int idx = 0;
-					foreach(var d in x)
-					{
-						if (d.Name == "CLIENT" )
-							idx++;
-					}
-					idx = 0;
 					foreach (var d in x)
 					{
 						if (d.Name == "CLIENT")
@@ -329,7 +319,6 @@ namespace Client_View
 								}
 							}
 							cr.Add(rc);
-							idx++;
 						}
 					}
 
@@ -477,7 +466,6 @@ namespace Client_View
 								}
 							}
 							er.Add(rc);
-							idx++;
 						}
 					}
 
@@ -573,7 +561,6 @@ namespace Client_View
 											}
 										}
 									}
-									idx = 1;
 									foreach (var c in cr)
 									{
 										// Records with no calls get no row at all.
@@ -652,7 +639,6 @@ namespace Client_View
 													{
 														l[zi].BackgroundColor = Color.White;
 													}
-													string zs = (zi / 4).ToString("00") + ":" + ((zi - ((zi / 4) * 4)) * 15).ToString("00");
 													if (zi >= now - 2 && zi <= now + 2)
 														l[zi].WidthRequest = 40;
 													else
@@ -662,7 +648,6 @@ namespace Client_View
 													stackC.Children.Add(l[zi]);
 												}
 												stackF.Children.Add(stackC);
-												idx++;
 												foreach (var c2 in c.cc)
 												{
 													for (int i2 = c2.arrive; i2 < c2.leave; i2++)
@@ -728,7 +713,6 @@ namespace Client_View
 											}
 										}
 									}
-									idx = 1;
 									foreach (var c in er)
 									{
 										if( c.hasCalls != "0")
@@ -797,7 +781,6 @@ namespace Client_View
 													{
 														l[zi].BackgroundColor = Color.White;
 													}
-													string zs = (zi / 4).ToString("00") + ":" + ((zi - ((zi / 4) * 4)) * 15).ToString("00");
 													if (zi >= now - 2 && zi <= now + 2)
 														l[zi].WidthRequest = 40;
 													else
@@ -807,7 +790,6 @@ namespace Client_View
 													stackC.Children.Add(l[zi]);
 												}
 												stackF.Children.Add(stackC);
-												idx++;
 												foreach (var c2 in c.cc)
 												{
 													for (int i2 = c2.arrive; i2 < c2.leave; i2++)
