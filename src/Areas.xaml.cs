@@ -14,25 +14,25 @@ namespace Client_View
         class CustomCell : ViewCell
         {
             private Label areaText;
-            private Switch selectedText;
+            private Switch selectedSwitch;
             public void cbAreas_SelectionChanged(object sender, EventArgs e)
             {
-                bool test = ((ToggledEventArgs)e).Value;
-                bool test2 = test;
+                bool bSelected = ((ToggledEventArgs)e).Value;
+                bool bAdd = bSelected;
 
                 for( int i=0;i<MainPage.mp.selectedAreas.Count; i++)
                 {
                     if( MainPage.mp.selectedAreas[i] == areaText.Text)
                     {
-                        if (!test)
+                        if (!bSelected)
                         {
                             MainPage.mp.selectedAreas.RemoveAt(i);
                         }
-                        test2 = false;
+                        bAdd = false;
                         break;
                     }
                 }
-                if(test2 && areaText.Text != null && areaText.Text != "")
+                if(bAdd && areaText.Text != null && areaText.Text != "")
                 {
                     MainPage.mp.selectedAreas.Add(areaText.Text);
                 }
@@ -52,16 +52,16 @@ namespace Client_View
                     HorizontalTextAlignment = TextAlignment.Center
                 };
                 areaText.SetBinding(Label.TextProperty, new Binding("Name"));
-                selectedText = new Switch();
+                selectedSwitch = new Switch();
 
-                selectedText.Toggled += cbAreas_SelectionChanged;
-                selectedText.SetBinding(Switch.IsToggledProperty, new Binding("Selected"));
+                selectedSwitch.Toggled += cbAreas_SelectionChanged;
+                selectedSwitch.SetBinding(Switch.IsToggledProperty, new Binding("Selected"));
 
                 var grid = new Grid();
                 grid.RowDefinitions.Add(new RowDefinition());
                 grid.ColumnDefinitions.Add(new ColumnDefinition());
                 grid.ColumnDefinitions.Add(new ColumnDefinition());
-                grid.Children.Add(selectedText, 1, 0);
+                grid.Children.Add(selectedSwitch, 1, 0);
                 grid.Children.Add(areaText, 0, 0);
                 View = grid;
             }

@@ -152,10 +152,10 @@ namespace Client_View
                 szEncrypted[n] = (byte)(nByte);
             }
 
-            byte[] szadata = WinRTCrypto.CryptographicBuffer.ConvertStringToBinary(szPassword, Encoding.UTF8);
-            byte[] salt = WinRTCrypto.CryptographicBuffer.ConvertStringToBinary("", Encoding.UTF8);
+            byte[] key = WinRTCrypto.CryptographicBuffer.ConvertStringToBinary(szPassword, Encoding.UTF8);
+            byte[] iv = WinRTCrypto.CryptographicBuffer.ConvertStringToBinary("", Encoding.UTF8);
 
-            var decryptedStringBuffer = decryptDataBuffer(szadata, szEncrypted, algName, szadata.Length, salt);
+            var decryptedStringBuffer = decryptDataBuffer(key, szEncrypted, algName, key.Length, iv);
 
             if (decryptedStringBuffer == null)
             {
@@ -174,9 +174,9 @@ namespace Client_View
                 var derivedPwKey = objAlg.CreateSymmetricKey(derivedKeyBuffer);
 
                 var bufferEncrypt = WinRTCrypto.CryptographicBuffer.CreateFromByteArray(bufferToEncrypt);
-                var encryptedISUS = WinRTCrypto.CryptographicEngine.Encrypt(derivedPwKey, bufferEncrypt);
+                var encryptedBuffer = WinRTCrypto.CryptographicEngine.Encrypt(derivedPwKey, bufferEncrypt);
 
-                WinRTCrypto.CryptographicBuffer.CopyToByteArray(encryptedISUS, out encryptedString);
+                WinRTCrypto.CryptographicBuffer.CopyToByteArray(encryptedBuffer, out encryptedString);
             }
             catch (Exception ex)
             {
@@ -205,10 +205,10 @@ namespace Client_View
                 SymmetricAlgorithm algName = SymmetricAlgorithm.AesCbcPkcs7;
                 string szPassword = "YOUR_32_CHARACTER_AES_KEY_HERE__";
 
-                byte[] szadata = WinRTCrypto.CryptographicBuffer.ConvertStringToBinary(szPassword, Encoding.UTF8);
-                byte[] salt = WinRTCrypto.CryptographicBuffer.ConvertStringToBinary("", Encoding.UTF8);
+                byte[] key = WinRTCrypto.CryptographicBuffer.ConvertStringToBinary(szPassword, Encoding.UTF8);
+                byte[] iv = WinRTCrypto.CryptographicBuffer.ConvertStringToBinary("", Encoding.UTF8);
 
-                var encryptedString = encryptDataBuffer(szadata, szPlain, algName, szadata.Length, salt);
+                var encryptedString = encryptDataBuffer(key, szPlain, algName, key.Length, iv);
                 foreach (int byteValue in encryptedString)
                 {
                     szReturn += byteValue.ToString("X2");

@@ -139,16 +139,16 @@ namespace Client_View
 				// read its Tag.
 				var tgr = new TapGestureRecognizer();
 				tgr.Tapped += (s, e) => {
-					var img = (MyLabel)s;
-					DisplayAlert("Call Information", img.Tag, "Close");
+					var label = (MyLabel)s;
+					DisplayAlert("Call Information", label.Tag, "Close");
 				};
 
 				// Anything after the closing ROTA tag is cut off before parsing; the 7 is the
 				// length of "</ROTA>". With no closing tag nothing is drawn.
-				int nSOX = szIn.IndexOf("</ROTA>");
-				if (nSOX != -1)
+				int nEnd = szIn.IndexOf("</ROTA>");
+				if (nEnd != -1)
 				{
-					szIn = szIn.Substring(0, nSOX + 7);
+					szIn = szIn.Substring(0, nEnd + 7);
 					List<ClientRecord> cr = new List<ClientRecord>();
 					var dt = DateTime.Now;
 					int now = (dt.Hour * 60) + dt.Minute;
@@ -652,19 +652,19 @@ namespace Client_View
 												{
 													for (int i2 = c2.arrive; i2 < c2.leave; i2++)
 													{
-														bool pp = false;
+														bool bShownAbove = false;
 														for (int j3 = 0; j3 < j2; j3++)
 														{
 															if (j[i2][j3] == c2.szEmployee)
 															{
-																pp = true;
+																bShownAbove = true;
 																break;
 															}
 														}
 														// A visit skips the minutes that are taken on this
 														// row, or that an earlier row already shows for the
 														// same employee; a later row draws them.
-														if ((j[i2][j2] != "") | pp)
+														if ((j[i2][j2] != "") | bShownAbove)
 														{
 															continue;
 														}
@@ -794,16 +794,16 @@ namespace Client_View
 												{
 													for (int i2 = c2.arrive; i2 < c2.leave; i2++)
 													{
-														bool pp = false;
+														bool bShownAbove = false;
 														for (int j3 = 0; j3 < j2; j3++)
 														{
 															if (j[i2][j3] == c2.szClient)
 															{
-																pp = true;
+																bShownAbove = true;
 																break;
 															}
 														}
-														if ((j[i2][j2] != "") | pp)
+														if ((j[i2][j2] != "") | bShownAbove)
 														{
 															continue;
 														}
