@@ -15,7 +15,7 @@ namespace Client_View
         {
             private Label areaText;
             private Switch selectedSwitch;
-            public void cbAreas_SelectionChanged(object sender, EventArgs e)
+            public void selectedSwitch_Toggled(object sender, EventArgs e)
             {
                 bool bSelected = ((ToggledEventArgs)e).Value;
                 bool bAdd = bSelected;
@@ -54,7 +54,7 @@ namespace Client_View
                 areaText.SetBinding(Label.TextProperty, new Binding("Name"));
                 selectedSwitch = new Switch();
 
-                selectedSwitch.Toggled += cbAreas_SelectionChanged;
+                selectedSwitch.Toggled += selectedSwitch_Toggled;
                 selectedSwitch.SetBinding(Switch.IsToggledProperty, new Binding("Selected"));
 
                 var grid = new Grid();

@@ -92,14 +92,14 @@ namespace Client_View
             m_dtLastAction = DateTime.Now;
         }
 
-        static byte[] decryptDataBuffer(byte[] derivedKeyBuffer, byte[] stringToDecrypt, SymmetricAlgorithm algNameString, int keysize, byte[] ivBuffer)
+        static byte[] decryptDataBuffer(byte[] derivedKeyBuffer, byte[] bufferToDecrypt, SymmetricAlgorithm algName, int keysize, byte[] ivBuffer)
         {
             byte[] decryptedString = null;
             try
             {
-                var bufferDecrypt = WinRTCrypto.CryptographicBuffer.CreateFromByteArray(stringToDecrypt);
+                var bufferDecrypt = WinRTCrypto.CryptographicBuffer.CreateFromByteArray(bufferToDecrypt);
 
-                var objAlg = WinRTCrypto.SymmetricKeyAlgorithmProvider.OpenAlgorithm(algNameString);
+                var objAlg = WinRTCrypto.SymmetricKeyAlgorithmProvider.OpenAlgorithm(algName);
                 var derivedPwKey = objAlg.CreateSymmetricKey(derivedKeyBuffer);
 
                 decryptedString = WinRTCrypto.CryptographicEngine.Decrypt(derivedPwKey, bufferDecrypt);
@@ -165,12 +165,12 @@ namespace Client_View
             return WinRTCrypto.CryptographicBuffer.ConvertBinaryToString(Encoding.UTF8, decryptedStringBuffer);
         }
 
-        static byte[] encryptDataBuffer(byte[] derivedKeyBuffer, byte[] bufferToEncrypt, SymmetricAlgorithm algNameString, int keysize, byte[] ivBuffer)
+        static byte[] encryptDataBuffer(byte[] derivedKeyBuffer, byte[] bufferToEncrypt, SymmetricAlgorithm algName, int keysize, byte[] ivBuffer)
         {
             byte[] encryptedString = null;
             try
             {
-                var objAlg = WinRTCrypto.SymmetricKeyAlgorithmProvider.OpenAlgorithm(algNameString);
+                var objAlg = WinRTCrypto.SymmetricKeyAlgorithmProvider.OpenAlgorithm(algName);
                 var derivedPwKey = objAlg.CreateSymmetricKey(derivedKeyBuffer);
 
                 var bufferEncrypt = WinRTCrypto.CryptographicBuffer.CreateFromByteArray(bufferToEncrypt);
